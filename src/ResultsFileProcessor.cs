@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using Zensaro.Data.Calvin;
-using Zensaro.CytoChip.Annotation;
 
 namespace Zensaro.CytoIVD.ResultsFile
 {
