@@ -217,13 +217,17 @@ namespace Zensaro.CytoIVD.ResultsFile
         #region methods
 
         /// <summary>
-        /// Returns false and raises Error on any failure. The stream may stay open if the Calvin
-        /// parse or GetGender throws after it was created.
+        /// Returns false and raises Error on any failure, with the stream closed and nothing left
+        /// to read.
         /// </summary>
         public bool Open()
         {
             try
             {
+                if (_stream != null)
+                {
+                    _stream.Close();
+                }
                 _stream = new FileStream(_resultFileFullName, FileMode.Open, FileAccess.Read);
                 _calvinReader = CalvinProcessor.OpenCalvinData(_stream, out _calvinData);
                 // Gender must be read before any segment read, because GetSegmentState uses
@@ -235,6 +239,13 @@ namespace Zensaro.CytoIVD.ResultsFile
             }
             catch (Exception ex)
             {
+                if (_stream != null)
+                {
+                    _stream.Close();
+                    _stream = null;
+                }
+                _calvinData = null;
+                _calvinReader = null;
                 OnError(ex.Message + "\n" + ex.StackTrace);
                 return false;
             }
@@ -838,9 +849,10 @@ namespace Zensaro.CytoIVD.ResultsFile
             this._gender = 255;
             this._calvinData = null;
             this._calvinReader = null;
-            // Throws NullReferenceException if Open never created the stream or Close is called
-            // twice.
-            this._stream.Close();
+            if (this._stream != null)
+            {
+                this._stream.Close();
+            }
             this._stream = null;
             if (_opened)
             {

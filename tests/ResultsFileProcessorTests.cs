@@ -225,6 +225,7 @@ namespace Zensaro.CytoIVD.ResultsFile.Tests
             var processor = Open("male", writer => { });
 
             Assert.True(processor.Close());
+            Assert.True(processor.Close());
 
             Assert.Null(processor.ReadCopyNumberSets(1));
             Assert.Null(processor.ReadAllCopyNumberSets());
