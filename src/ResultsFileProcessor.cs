@@ -459,7 +459,6 @@ namespace Zensaro.CytoIVD.ResultsFile
                                             AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks0);
                                             foreach (float item in formatValue.Format())
                                             {
-                                                float intYCoord = (float)item;
                                                 // This entry sets only AllelePeaks0, so AllelePeaks1
                                                 // keeps its default. That tells which allele the
                                                 // point came from.
@@ -469,7 +468,7 @@ namespace Zensaro.CytoIVD.ResultsFile
                                                     ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
                                                     Position = cursor.GetColumnValue<uint>(positionColumn),
                                                     AllelePeaks0 = allelePeaks0,
-                                                    GraphYCoord = intYCoord
+                                                    GraphYCoord = item
                                                 };
                                                 _allelePeaksSets[chrom].Add(peaks);
                                             }
@@ -482,14 +481,13 @@ namespace Zensaro.CytoIVD.ResultsFile
                                             AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks1);
                                             foreach (float item in formatValue.Format())
                                             {
-                                                float intYCoord = (float)item;
                                                 AllelePeaksSet peaks = new AllelePeaksSet()
                                                 {
                                                     Chromosome = chrom,
                                                     ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
                                                     Position = cursor.GetColumnValue<uint>(positionColumn),
                                                     AllelePeaks1 = allelePeaks1,
-                                                    GraphYCoord = intYCoord
+                                                    GraphYCoord = item
                                                 };
                                                 _allelePeaksSets[chrom].Add(peaks);
                                             }
@@ -562,14 +560,13 @@ namespace Zensaro.CytoIVD.ResultsFile
                                             AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks0);
                                             foreach (float item in formatValue.Format())
                                             {
-                                                float intYCoord = (float)item;
                                                 AllelePeaksSet peaks = new AllelePeaksSet()
                                                 {
                                                     Chromosome = chrom,
                                                     ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
                                                     Position = cursor.GetColumnValue<uint>(positionColumn),
                                                     AllelePeaks0 = allelePeaks0,
-                                                    GraphYCoord = intYCoord
+                                                    GraphYCoord = item
                                                 };
                                                 _allelePeaksSets[chrom].Add(peaks);
                                             }
@@ -579,14 +576,13 @@ namespace Zensaro.CytoIVD.ResultsFile
                                             AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks1);
                                             foreach (float item in formatValue.Format())
                                             {
-                                                float intYCoord = (float)item;
                                                 AllelePeaksSet peaks = new AllelePeaksSet()
                                                 {
                                                     Chromosome = chrom,
                                                     ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
                                                     Position = cursor.GetColumnValue<uint>(positionColumn),
                                                     AllelePeaks1 = allelePeaks1,
-                                                    GraphYCoord = intYCoord
+                                                    GraphYCoord = item
                                                 };
                                                 _allelePeaksSets[chrom].Add(peaks);
                                             }
