@@ -306,16 +306,14 @@ namespace Zensaro.CytoIVD.ResultsFile
 
                         if (chromosome == cursor.GetColumnValue<byte>(chromColumn))
                         {
-                            float log2Ratio = cursor.GetColumnValue<float>(log2RatioColumn);
-                            float smoothSignal = cursor.GetColumnValue<float>(smoothSignalColumn);
                             CopyNumberSet copySet = new CopyNumberSet()
                             {
                                 ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
                                 Position = cursor.GetColumnValue<uint>(positionColumn)
                             };
                             {
-                                copySet.Log2Ratio = log2Ratio;
-                                copySet.SmoothSignal = smoothSignal;
+                                copySet.Log2Ratio = cursor.GetColumnValue<float>(log2RatioColumn);
+                                copySet.SmoothSignal = cursor.GetColumnValue<float>(smoothSignalColumn);
                                 copySet.Chromosome = chromosome;
                                 _copynumbersets[chromosome].Add(copySet);
                             }
@@ -377,8 +375,6 @@ namespace Zensaro.CytoIVD.ResultsFile
                     while (cursor.HasNextRow() && cursor.Row < startRow + numRows)
                     {
                         cursor.NextRow();
-                        float log2Ratio = cursor.GetColumnValue<float>(log2RatioColumn);
-                        float smoothSignal = cursor.GetColumnValue<float>(smoothSignalColumn);
                         byte chrom = cursor.GetColumnValue<byte>(chromColumn);
 
                         CopyNumberSet copySet = new CopyNumberSet()
@@ -386,8 +382,8 @@ namespace Zensaro.CytoIVD.ResultsFile
                             ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
                             Position = cursor.GetColumnValue<uint>(positionColumn)
                         };
-                        copySet.Log2Ratio = log2Ratio;
-                        copySet.SmoothSignal = smoothSignal;
+                        copySet.Log2Ratio = cursor.GetColumnValue<float>(log2RatioColumn);
+                        copySet.SmoothSignal = cursor.GetColumnValue<float>(smoothSignalColumn);
                         copySet.Chromosome = chrom;
                         _copynumbersets[chrom].Add(copySet);
                     }
@@ -1019,17 +1015,15 @@ namespace Zensaro.CytoIVD.ResultsFile
         {
             double state = 2;                //Normal value for Copy number, so when Normal state will be 2
 
-            byte paraChromosome = segment.Chromosome;
-            bool paraIsTherePar = segment.IsTherePar;
             // The PAR branch applies whatever the gender, so a PAR-overlapping Y segment in either
             // sex expects 0.
-            if (paraIsTherePar)
+            if (segment.IsTherePar)
             {
-                if (paraChromosome.Equals((byte)24))
+                if (segment.Chromosome.Equals((byte)24))
                 {
                     state = 2;
                 }
-                else if (paraChromosome.Equals((byte)25))
+                else if (segment.Chromosome.Equals((byte)25))
                 {
                     state = 0;
                 }
@@ -1038,18 +1032,18 @@ namespace Zensaro.CytoIVD.ResultsFile
             {
                 if (gender.Equals((byte)0))
                 {
-                    if (paraChromosome.Equals((byte)24) || paraChromosome.Equals((byte)25))
+                    if (segment.Chromosome.Equals((byte)24) || segment.Chromosome.Equals((byte)25))
                     {
                         state = 1;
                     }
                 }
                 else if (gender.Equals((byte)1))
                 {
-                    if (paraChromosome.Equals((byte)24))
+                    if (segment.Chromosome.Equals((byte)24))
                     {
                         state = 2;
                     }
-                    else if (paraChromosome.Equals((byte)25))
+                    else if (segment.Chromosome.Equals((byte)25))
                     {
                         state = 0;
                     }
