@@ -311,12 +311,10 @@ namespace Zensaro.CytoIVD.ResultsFile
                                 ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
                                 Position = cursor.GetColumnValue<uint>(positionColumn)
                             };
-                            {
-                                copySet.Log2Ratio = cursor.GetColumnValue<float>(log2RatioColumn);
-                                copySet.SmoothSignal = cursor.GetColumnValue<float>(smoothSignalColumn);
-                                copySet.Chromosome = chromosome;
-                                _copynumbersets[chromosome].Add(copySet);
-                            }
+                            copySet.Log2Ratio = cursor.GetColumnValue<float>(log2RatioColumn);
+                            copySet.SmoothSignal = cursor.GetColumnValue<float>(smoothSignalColumn);
+                            copySet.Chromosome = chromosome;
+                            _copynumbersets[chromosome].Add(copySet);
                         }
                     }
                 }
@@ -429,66 +427,60 @@ namespace Zensaro.CytoIVD.ResultsFile
             {
                 for (int i = 0; i < totalRows; i += numRows)
                 {
+                    int startRow = i - 1;
+                    cursor.Row = startRow;
+                    //Each iteration will read 100,000 rows at a time
+                    while (cursor.HasNextRow() && cursor.Row < startRow + numRows)
                     {
-                        int startRow = i - 1;
-                        cursor.Row = startRow;
+                        cursor.NextRow();
+                        byte chrom = cursor.GetColumnValue<byte>(chromColumn);
+                        if (chrom == paraChromosome)
                         {
-                            //Each iteration will read 100,000 rows at a time
-                            while (cursor.HasNextRow() && cursor.Row < startRow + numRows)
+                            uint allelePeaks0 = cursor.GetColumnValue<uint>(allelePeaks0Column);
+                            uint allelePeaks1 = cursor.GetColumnValue<uint>(allelePeaks1Column);
+                            // Zero means no peak for this allele, so the row adds
+                            // nothing. The NaN test compares a uint to a boxed float,
+                            // and Equals is always false for that, so only zero is
+                            // filtered out.
+                            if (!(allelePeaks0.Equals(0) || allelePeaks0.Equals(float.NaN)))
                             {
-                                cursor.NextRow();
+                                // Each formatted value becomes one plotted point with
+                                // the same probe set and position, and GraphYCoord set
+                                // to that value.
+                                AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks0);
+                                foreach (float item in formatValue.Format())
                                 {
-                                    byte chrom = cursor.GetColumnValue<byte>(chromColumn);
-                                    if (chrom == paraChromosome)
+                                    // This entry sets only AllelePeaks0, so AllelePeaks1
+                                    // keeps its default. That tells which allele the
+                                    // point came from.
+                                    AllelePeaksSet peaks = new AllelePeaksSet()
                                     {
-                                        uint allelePeaks0 = cursor.GetColumnValue<uint>(allelePeaks0Column);
-                                        uint allelePeaks1 = cursor.GetColumnValue<uint>(allelePeaks1Column);
-                                        // Zero means no peak for this allele, so the row adds
-                                        // nothing. The NaN test compares a uint to a boxed float,
-                                        // and Equals is always false for that, so only zero is
-                                        // filtered out.
-                                        if (!(allelePeaks0.Equals(0) || allelePeaks0.Equals(float.NaN)))
-                                        {
-                                            // Each formatted value becomes one plotted point with
-                                            // the same probe set and position, and GraphYCoord set
-                                            // to that value.
-                                            AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks0);
-                                            foreach (float item in formatValue.Format())
-                                            {
-                                                // This entry sets only AllelePeaks0, so AllelePeaks1
-                                                // keeps its default. That tells which allele the
-                                                // point came from.
-                                                AllelePeaksSet peaks = new AllelePeaksSet()
-                                                {
-                                                    Chromosome = chrom,
-                                                    ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
-                                                    Position = cursor.GetColumnValue<uint>(positionColumn),
-                                                    AllelePeaks0 = allelePeaks0,
-                                                    GraphYCoord = item
-                                                };
-                                                _allelePeaksSets[chrom].Add(peaks);
-                                            }
-                                        }
-                                        // The second allele is handled the same way and adds its
-                                        // own separate entries, so one row can add points for both
-                                        // alleles.
-                                        if (!(allelePeaks1.Equals(0) || allelePeaks1.Equals(float.NaN)))
-                                        {
-                                            AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks1);
-                                            foreach (float item in formatValue.Format())
-                                            {
-                                                AllelePeaksSet peaks = new AllelePeaksSet()
-                                                {
-                                                    Chromosome = chrom,
-                                                    ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
-                                                    Position = cursor.GetColumnValue<uint>(positionColumn),
-                                                    AllelePeaks1 = allelePeaks1,
-                                                    GraphYCoord = item
-                                                };
-                                                _allelePeaksSets[chrom].Add(peaks);
-                                            }
-                                        }
-                                    }
+                                        Chromosome = chrom,
+                                        ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
+                                        Position = cursor.GetColumnValue<uint>(positionColumn),
+                                        AllelePeaks0 = allelePeaks0,
+                                        GraphYCoord = item
+                                    };
+                                    _allelePeaksSets[chrom].Add(peaks);
+                                }
+                            }
+                            // The second allele is handled the same way and adds its
+                            // own separate entries, so one row can add points for both
+                            // alleles.
+                            if (!(allelePeaks1.Equals(0) || allelePeaks1.Equals(float.NaN)))
+                            {
+                                AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks1);
+                                foreach (float item in formatValue.Format())
+                                {
+                                    AllelePeaksSet peaks = new AllelePeaksSet()
+                                    {
+                                        Chromosome = chrom,
+                                        ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
+                                        Position = cursor.GetColumnValue<uint>(positionColumn),
+                                        AllelePeaks1 = allelePeaks1,
+                                        GraphYCoord = item
+                                    };
+                                    _allelePeaksSets[chrom].Add(peaks);
                                 }
                             }
                         }
@@ -538,53 +530,45 @@ namespace Zensaro.CytoIVD.ResultsFile
                 //Read through all the rows
                 for (int i = 0; i < totalRows; i += numRows)
                 {
+                    int startRow = i - 1;
+                    cursor.Row = startRow;
+                    //Each iteration will read 100,000 rows at a time
+                    while (cursor.HasNextRow() && cursor.Row < startRow + numRows)
                     {
-                        int startRow = i - 1;
-                        cursor.Row = startRow;
+                        cursor.NextRow();
+                        byte chrom = cursor.GetColumnValue<byte>(chromColumn);
+                        uint allelePeaks0 = cursor.GetColumnValue<uint>(allelePeaks0Column);
+                        uint allelePeaks1 = cursor.GetColumnValue<uint>(allelePeaks1Column);
+                        if (!(allelePeaks0.Equals(0) || allelePeaks0.Equals(float.NaN)))
                         {
-                            //Each iteration will read 100,000 rows at a time
-                            while (cursor.HasNextRow() && cursor.Row < startRow + numRows)
+                            AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks0);
+                            foreach (float item in formatValue.Format())
                             {
-                                cursor.NextRow();
+                                AllelePeaksSet peaks = new AllelePeaksSet()
                                 {
-                                    byte chrom = cursor.GetColumnValue<byte>(chromColumn);
-                                    {
-                                        uint allelePeaks0 = cursor.GetColumnValue<uint>(allelePeaks0Column);
-                                        uint allelePeaks1 = cursor.GetColumnValue<uint>(allelePeaks1Column);
-                                        if (!(allelePeaks0.Equals(0) || allelePeaks0.Equals(float.NaN)))
-                                        {
-                                            AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks0);
-                                            foreach (float item in formatValue.Format())
-                                            {
-                                                AllelePeaksSet peaks = new AllelePeaksSet()
-                                                {
-                                                    Chromosome = chrom,
-                                                    ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
-                                                    Position = cursor.GetColumnValue<uint>(positionColumn),
-                                                    AllelePeaks0 = allelePeaks0,
-                                                    GraphYCoord = item
-                                                };
-                                                _allelePeaksSets[chrom].Add(peaks);
-                                            }
-                                        }
-                                        if (!(allelePeaks1.Equals(0) || allelePeaks1.Equals(float.NaN)))
-                                        {
-                                            AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks1);
-                                            foreach (float item in formatValue.Format())
-                                            {
-                                                AllelePeaksSet peaks = new AllelePeaksSet()
-                                                {
-                                                    Chromosome = chrom,
-                                                    ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
-                                                    Position = cursor.GetColumnValue<uint>(positionColumn),
-                                                    AllelePeaks1 = allelePeaks1,
-                                                    GraphYCoord = item
-                                                };
-                                                _allelePeaksSets[chrom].Add(peaks);
-                                            }
-                                        }
-                                    }
-                                }
+                                    Chromosome = chrom,
+                                    ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
+                                    Position = cursor.GetColumnValue<uint>(positionColumn),
+                                    AllelePeaks0 = allelePeaks0,
+                                    GraphYCoord = item
+                                };
+                                _allelePeaksSets[chrom].Add(peaks);
+                            }
+                        }
+                        if (!(allelePeaks1.Equals(0) || allelePeaks1.Equals(float.NaN)))
+                        {
+                            AllelePeaksValue formatValue = new AllelePeaksValue(allelePeaks1);
+                            foreach (float item in formatValue.Format())
+                            {
+                                AllelePeaksSet peaks = new AllelePeaksSet()
+                                {
+                                    Chromosome = chrom,
+                                    ProbeSetName = cursor.GetColumnValue<string>(probeSetNameColumn),
+                                    Position = cursor.GetColumnValue<uint>(positionColumn),
+                                    AllelePeaks1 = allelePeaks1,
+                                    GraphYCoord = item
+                                };
+                                _allelePeaksSets[chrom].Add(peaks);
                             }
                         }
                     }
@@ -622,40 +606,38 @@ namespace Zensaro.CytoIVD.ResultsFile
                 while (cursor.HasNextRow())
                 {
                     cursor.NextRow();
+                    byte chrom = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["Chromosome"]);
+                    if (chrom == paraChromosome)
                     {
-                        byte chrom = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["Chromosome"]);
-                        if (chrom == paraChromosome)
+                        CNSegment segment = new CNSegment()
                         {
-                            CNSegment segment = new CNSegment()
-                            {
-                                Chromosome = chrom,
-                                StartPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StartPosition"]) - 1,
-                                StopPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StopPosition"]),
-                                MarkerCount = cursor.GetColumnValue<int>((Column<int>)cnSegmentsDataSet.Columns["MarkerCount"])
-                            };
-                            value = cursor.GetColumnValue<float>((Column<float>)cnSegmentsDataSet.Columns["State"]);
-                            // A NaN state becomes 0 and then compares below every normal state, so
-                            // an unreadable segment is classified as Loss. Example: NaN on chr1
-                            // gives 0, which is below 2, so Loss.
-                            segment.State = value.Equals(float.NaN) ? 0 : value;
-                            // The PAR flag must be set before GetSegmentState, because
-                            // GetNormalState picks a different baseline when the flag is true.
-                            if (_parEntities != null)
-                            {
-                                segment.IsTherePar = IsTherePar(segment);
-                            }
-                            if (_bedEntities != null)
-                            {
-                                // Indexing _bedEntities by chromosome throws if the BED dictionary
-                                // has no entry for that chromosome.
-                                segment.IsThereOverlap = IsThereOverlap(segment, _bedEntities[chrom]);
-                            }
-                            // Classification uses the gender read in Open. After Close sets
-                            // _gender to 255, neither gender branch in GetNormalState matches, so
-                            // X and Y fall back to a baseline of 2.
-                            segment.Type = GetSegmentState(segment, this._gender);
-                            _CNsegmentInfos[chrom].Add(segment);
+                            Chromosome = chrom,
+                            StartPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StartPosition"]) - 1,
+                            StopPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StopPosition"]),
+                            MarkerCount = cursor.GetColumnValue<int>((Column<int>)cnSegmentsDataSet.Columns["MarkerCount"])
+                        };
+                        value = cursor.GetColumnValue<float>((Column<float>)cnSegmentsDataSet.Columns["State"]);
+                        // A NaN state becomes 0 and then compares below every normal state, so
+                        // an unreadable segment is classified as Loss. Example: NaN on chr1
+                        // gives 0, which is below 2, so Loss.
+                        segment.State = value.Equals(float.NaN) ? 0 : value;
+                        // The PAR flag must be set before GetSegmentState, because
+                        // GetNormalState picks a different baseline when the flag is true.
+                        if (_parEntities != null)
+                        {
+                            segment.IsTherePar = IsTherePar(segment);
                         }
+                        if (_bedEntities != null)
+                        {
+                            // Indexing _bedEntities by chromosome throws if the BED dictionary
+                            // has no entry for that chromosome.
+                            segment.IsThereOverlap = IsThereOverlap(segment, _bedEntities[chrom]);
+                        }
+                        // Classification uses the gender read in Open. After Close sets
+                        // _gender to 255, neither gender branch in GetNormalState matches, so
+                        // X and Y fall back to a baseline of 2.
+                        segment.Type = GetSegmentState(segment, this._gender);
+                        _CNsegmentInfos[chrom].Add(segment);
                     }
                 }
             }
@@ -694,31 +676,27 @@ namespace Zensaro.CytoIVD.ResultsFile
                 while (cursor.HasNextRow())
                 {
                     cursor.NextRow();
-                    {
-                        byte chrom = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["Chromosome"]);
-                        {
+                    byte chrom = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["Chromosome"]);
 
-                            CNSegment segment = new CNSegment()
-                            {
-                                Chromosome = chrom,
-                                StartPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StartPosition"]) - 1,
-                                StopPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StopPosition"]),
-                                MarkerCount = cursor.GetColumnValue<int>((Column<int>)cnSegmentsDataSet.Columns["MarkerCount"])
-                            };
-                            value = cursor.GetColumnValue<float>((Column<float>)cnSegmentsDataSet.Columns["State"]);
-                            segment.State = value.Equals(float.NaN) ? 0 : value;
-                            if (_parEntities != null)
-                            {
-                                segment.IsTherePar = IsTherePar(segment);
-                            }
-                            if (_bedEntities != null)
-                            {
-                                segment.IsThereOverlap = IsThereOverlap(segment, _bedEntities[chrom]);
-                            }
-                            segment.Type = GetSegmentState(segment, this._gender);
-                            _CNsegmentInfos[chrom].Add(segment);
-                        }
+                    CNSegment segment = new CNSegment()
+                    {
+                        Chromosome = chrom,
+                        StartPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StartPosition"]) - 1,
+                        StopPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StopPosition"]),
+                        MarkerCount = cursor.GetColumnValue<int>((Column<int>)cnSegmentsDataSet.Columns["MarkerCount"])
+                    };
+                    value = cursor.GetColumnValue<float>((Column<float>)cnSegmentsDataSet.Columns["State"]);
+                    segment.State = value.Equals(float.NaN) ? 0 : value;
+                    if (_parEntities != null)
+                    {
+                        segment.IsTherePar = IsTherePar(segment);
                     }
+                    if (_bedEntities != null)
+                    {
+                        segment.IsThereOverlap = IsThereOverlap(segment, _bedEntities[chrom]);
+                    }
+                    segment.Type = GetSegmentState(segment, this._gender);
+                    _CNsegmentInfos[chrom].Add(segment);
                 }
             }
 
@@ -763,9 +741,7 @@ namespace Zensaro.CytoIVD.ResultsFile
                             LOH = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["LOH"]),
                             MarkerCount = cursor.GetColumnValue<int>((Column<int>)cnSegmentsDataSet.Columns["MarkerCount"])
                         };
-                        {
-                            _LOHSegments[chrom].Add(segment);
-                        }
+                        _LOHSegments[chrom].Add(segment);
                     }
                 }
             }
@@ -804,19 +780,15 @@ namespace Zensaro.CytoIVD.ResultsFile
                 {
                     cursor.NextRow();
                     byte chrom = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["Chromosome"]);
+                    LOHSegment segment = new LOHSegment()
                     {
-                        LOHSegment segment = new LOHSegment()
-                        {
-                            Chromosome = chrom,
-                            StartPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StartPosition"]) - 1,
-                            StopPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StopPosition"]),
-                            LOH = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["LOH"]),
-                            MarkerCount = cursor.GetColumnValue<int>((Column<int>)cnSegmentsDataSet.Columns["MarkerCount"])
-                        };
-                        {
-                            _LOHSegments[chrom].Add(segment);
-                        }
-                    }
+                        Chromosome = chrom,
+                        StartPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StartPosition"]) - 1,
+                        StopPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StopPosition"]),
+                        LOH = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["LOH"]),
+                        MarkerCount = cursor.GetColumnValue<int>((Column<int>)cnSegmentsDataSet.Columns["MarkerCount"])
+                    };
+                    _LOHSegments[chrom].Add(segment);
                 }
             }
 
@@ -917,22 +889,20 @@ namespace Zensaro.CytoIVD.ResultsFile
                 return false;
             }
             List<Zensaro.CytoIVD.Annotation.Par> filterParEntities = paraEntities.FindAll(x => x.chr == ConvertIndexToChromosomeName(paraSegmentInfo.Chromosome));
+            filterParEntities = filterParEntities.FindAll(x =>
             {
-                filterParEntities = filterParEntities.FindAll(x =>
+                // Discards an interval only when no endpoint of either range falls inside the
+                // other. Example: PAR 100 to 200 and segment 150 to 300 overlap, because 150
+                // lies inside the PAR.
+                if ((x.start < paraSegmentInfo.StartPosition || x.start > paraSegmentInfo.StopPosition)
+                    && (x.stop < paraSegmentInfo.StartPosition || x.stop > paraSegmentInfo.StopPosition)
+                    && (paraSegmentInfo.StartPosition < x.start || paraSegmentInfo.StartPosition > x.stop)
+                    && (paraSegmentInfo.StopPosition < x.start || paraSegmentInfo.StopPosition > x.stop))
                 {
-                    // Discards an interval only when no endpoint of either range falls inside the
-                    // other. Example: PAR 100 to 200 and segment 150 to 300 overlap, because 150
-                    // lies inside the PAR.
-                    if ((x.start < paraSegmentInfo.StartPosition || x.start > paraSegmentInfo.StopPosition)
-                        && (x.stop < paraSegmentInfo.StartPosition || x.stop > paraSegmentInfo.StopPosition)
-                        && (paraSegmentInfo.StartPosition < x.start || paraSegmentInfo.StartPosition > x.stop)
-                        && (paraSegmentInfo.StopPosition < x.start || paraSegmentInfo.StopPosition > x.stop))
-                    {
-                        return false;
-                    }
-                    return true;
-                });
-            }
+                    return false;
+                }
+                return true;
+            });
             if (filterParEntities == null || filterParEntities.Count == 0)
             {
                 return false;
