@@ -596,11 +596,11 @@ namespace Zensaro.CytoIVD.ResultsFile
             InitializeCNSegmentDictionary();
             _CNsegmentInfos[paraChromosome].Clear();
             //Fetch the number of data set
-            DataGroup cnDataGroup = _calvinData.DataGroups[Enumerations.EnumDataGroup.Segments.ToString()];
-            DataSet cnSegmentsDataSet = cnDataGroup.DataSets[Enumerations.EnumDataSet.CN.ToString()];
+            DataGroup segmentsDataGroup = _calvinData.DataGroups[Enumerations.EnumDataGroup.Segments.ToString()];
+            DataSet cnSegmentsDataSet = segmentsDataGroup.DataSets[Enumerations.EnumDataSet.CN.ToString()];
 
-            uint totalRows = _calvinReader.GetDataSetRowCount(cnDataGroup.Name, cnSegmentsDataSet.Name);
-            using (IDataSetCursor cursor = _calvinReader.OpenDataSet(cnDataGroup.Name, cnSegmentsDataSet.Name, totalRows))
+            uint totalRows = _calvinReader.GetDataSetRowCount(segmentsDataGroup.Name, cnSegmentsDataSet.Name);
+            using (IDataSetCursor cursor = _calvinReader.OpenDataSet(segmentsDataGroup.Name, cnSegmentsDataSet.Name, totalRows))
             {
                 float value;
                 while (cursor.HasNextRow())
@@ -666,11 +666,11 @@ namespace Zensaro.CytoIVD.ResultsFile
                 item.Clear();
             }
             //Fetch the number of data set
-            DataGroup cnDataGroup = _calvinData.DataGroups[Enumerations.EnumDataGroup.Segments.ToString()];
-            DataSet cnSegmentsDataSet = cnDataGroup.DataSets[Enumerations.EnumDataSet.CN.ToString()];
+            DataGroup segmentsDataGroup = _calvinData.DataGroups[Enumerations.EnumDataGroup.Segments.ToString()];
+            DataSet cnSegmentsDataSet = segmentsDataGroup.DataSets[Enumerations.EnumDataSet.CN.ToString()];
 
-            uint totalRows = _calvinReader.GetDataSetRowCount(cnDataGroup.Name, cnSegmentsDataSet.Name);
-            using (IDataSetCursor cursor = _calvinReader.OpenDataSet(cnDataGroup.Name, cnSegmentsDataSet.Name, totalRows))
+            uint totalRows = _calvinReader.GetDataSetRowCount(segmentsDataGroup.Name, cnSegmentsDataSet.Name);
+            using (IDataSetCursor cursor = _calvinReader.OpenDataSet(segmentsDataGroup.Name, cnSegmentsDataSet.Name, totalRows))
             {
                 float value;
                 while (cursor.HasNextRow())
@@ -721,25 +721,25 @@ namespace Zensaro.CytoIVD.ResultsFile
             InitializeLOHSegmentDictionary();
             _LOHSegments[paraChromosome].Clear();
             //Fetch the number of data set
-            DataGroup cnDataGroup = _calvinData.DataGroups[Enumerations.EnumDataGroup.Segments.ToString()];
-            DataSet cnSegmentsDataSet = cnDataGroup.DataSets[Enumerations.EnumDataSet.LOH.ToString()];
+            DataGroup segmentsDataGroup = _calvinData.DataGroups[Enumerations.EnumDataGroup.Segments.ToString()];
+            DataSet lohSegmentsDataSet = segmentsDataGroup.DataSets[Enumerations.EnumDataSet.LOH.ToString()];
 
-            uint totalRows = _calvinReader.GetDataSetRowCount(cnDataGroup.Name, cnSegmentsDataSet.Name);
-            using (IDataSetCursor cursor = _calvinReader.OpenDataSet(cnDataGroup.Name, cnSegmentsDataSet.Name, totalRows))
+            uint totalRows = _calvinReader.GetDataSetRowCount(segmentsDataGroup.Name, lohSegmentsDataSet.Name);
+            using (IDataSetCursor cursor = _calvinReader.OpenDataSet(segmentsDataGroup.Name, lohSegmentsDataSet.Name, totalRows))
             {
                 while (cursor.HasNextRow())
                 {
                     cursor.NextRow();
-                    byte chrom = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["Chromosome"]);
+                    byte chrom = cursor.GetColumnValue<byte>((Column<byte>)lohSegmentsDataSet.Columns["Chromosome"]);
                     if (chrom == paraChromosome)
                     {
                         LOHSegment segment = new LOHSegment()
                         {
                             Chromosome = chrom,
-                            StartPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StartPosition"]) - 1,
-                            StopPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StopPosition"]),
-                            LOH = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["LOH"]),
-                            MarkerCount = cursor.GetColumnValue<int>((Column<int>)cnSegmentsDataSet.Columns["MarkerCount"])
+                            StartPosition = cursor.GetColumnValue<uint>((Column<uint>)lohSegmentsDataSet.Columns["StartPosition"]) - 1,
+                            StopPosition = cursor.GetColumnValue<uint>((Column<uint>)lohSegmentsDataSet.Columns["StopPosition"]),
+                            LOH = cursor.GetColumnValue<byte>((Column<byte>)lohSegmentsDataSet.Columns["LOH"]),
+                            MarkerCount = cursor.GetColumnValue<int>((Column<int>)lohSegmentsDataSet.Columns["MarkerCount"])
                         };
                         _LOHSegments[chrom].Add(segment);
                     }
@@ -770,23 +770,23 @@ namespace Zensaro.CytoIVD.ResultsFile
                 item.Clear();
             }
             //Fetch the number of data set
-            DataGroup cnDataGroup = _calvinData.DataGroups[Enumerations.EnumDataGroup.Segments.ToString()];
-            DataSet cnSegmentsDataSet = cnDataGroup.DataSets[Enumerations.EnumDataSet.LOH.ToString()];
+            DataGroup segmentsDataGroup = _calvinData.DataGroups[Enumerations.EnumDataGroup.Segments.ToString()];
+            DataSet lohSegmentsDataSet = segmentsDataGroup.DataSets[Enumerations.EnumDataSet.LOH.ToString()];
 
-            uint totalRows = _calvinReader.GetDataSetRowCount(cnDataGroup.Name, cnSegmentsDataSet.Name);
-            using (IDataSetCursor cursor = _calvinReader.OpenDataSet(cnDataGroup.Name, cnSegmentsDataSet.Name, totalRows))
+            uint totalRows = _calvinReader.GetDataSetRowCount(segmentsDataGroup.Name, lohSegmentsDataSet.Name);
+            using (IDataSetCursor cursor = _calvinReader.OpenDataSet(segmentsDataGroup.Name, lohSegmentsDataSet.Name, totalRows))
             {
                 while (cursor.HasNextRow())
                 {
                     cursor.NextRow();
-                    byte chrom = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["Chromosome"]);
+                    byte chrom = cursor.GetColumnValue<byte>((Column<byte>)lohSegmentsDataSet.Columns["Chromosome"]);
                     LOHSegment segment = new LOHSegment()
                     {
                         Chromosome = chrom,
-                        StartPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StartPosition"]) - 1,
-                        StopPosition = cursor.GetColumnValue<uint>((Column<uint>)cnSegmentsDataSet.Columns["StopPosition"]),
-                        LOH = cursor.GetColumnValue<byte>((Column<byte>)cnSegmentsDataSet.Columns["LOH"]),
-                        MarkerCount = cursor.GetColumnValue<int>((Column<int>)cnSegmentsDataSet.Columns["MarkerCount"])
+                        StartPosition = cursor.GetColumnValue<uint>((Column<uint>)lohSegmentsDataSet.Columns["StartPosition"]) - 1,
+                        StopPosition = cursor.GetColumnValue<uint>((Column<uint>)lohSegmentsDataSet.Columns["StopPosition"]),
+                        LOH = cursor.GetColumnValue<byte>((Column<byte>)lohSegmentsDataSet.Columns["LOH"]),
+                        MarkerCount = cursor.GetColumnValue<int>((Column<int>)lohSegmentsDataSet.Columns["MarkerCount"])
                     };
                     _LOHSegments[chrom].Add(segment);
                 }
@@ -879,16 +879,16 @@ namespace Zensaro.CytoIVD.ResultsFile
         {
             // This lookup runs before the X/Y check, so a chromosome with no key in _parEntities
             // throws KeyNotFoundException even on autosomes.
-            List<Zensaro.CytoIVD.Annotation.Par> paraEntities = _parEntities[paraSegmentInfo.Chromosome];
+            List<Zensaro.CytoIVD.Annotation.Par> parEntities = _parEntities[paraSegmentInfo.Chromosome];
             if (paraSegmentInfo.Chromosome != 24 && paraSegmentInfo.Chromosome != 25)
             {
                 return false;
             }
-            if (paraEntities == null || paraEntities.Count == 0)
+            if (parEntities == null || parEntities.Count == 0)
             {
                 return false;
             }
-            List<Zensaro.CytoIVD.Annotation.Par> filterParEntities = paraEntities.FindAll(x => x.chr == ConvertIndexToChromosomeName(paraSegmentInfo.Chromosome));
+            List<Zensaro.CytoIVD.Annotation.Par> filterParEntities = parEntities.FindAll(x => x.chr == ConvertIndexToChromosomeName(paraSegmentInfo.Chromosome));
             filterParEntities = filterParEntities.FindAll(x =>
             {
                 // Discards an interval only when no endpoint of either range falls inside the
