@@ -832,7 +832,6 @@ namespace Zensaro.CytoIVD.ResultsFile
         /// </summary>
         public string FindParameterFromCychp(string paraName)
         {
-            string value = string.Empty; 
             // Returns null when nothing is open, but returns an empty string when the parameter is
             // not found.
             if (_calvinData == null)
@@ -846,8 +845,7 @@ namespace Zensaro.CytoIVD.ResultsFile
             {
                 if (item.Name.ToLower().Equals(paraName.ToLower()))
                 {
-                    value = item.ValueString;
-                    return value;
+                    return item.ValueString;
                 }
             }
 
@@ -860,13 +858,12 @@ namespace Zensaro.CytoIVD.ResultsFile
                 {
                     if (item.Name.ToLower().Contains(paraName.ToLower()))
                     {
-                        value = item.ValueString;
-                        return value;
+                        return item.ValueString;
                     }
                 }
                 parentHeaders = parentHeaders[0].ParentDataHeaders;
             }
-            return value;
+            return string.Empty;
         }
         #endregion
 
